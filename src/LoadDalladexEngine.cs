@@ -123,8 +123,10 @@ namespace Dalladex
 							strInstallDir = strTemp;
 					}
 					catch { }
+					objSubKey.Close();
 				}
 			}
+			objKey.Close();
 
 			if (String.IsNullOrEmpty(strInstallDir))
 			{
