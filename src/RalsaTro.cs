@@ -57,7 +57,7 @@ namespace Dalladex
 		static extern int DalladexRunWizard_Raw ( String strXmlModule, String strXmlWizardValues, String strPathContext, CallbackToolProgress pCallbackToolProgress, CallbackMessage pCallbackMessage, long userData );
 
 		[DllImport("DalladexEngine.Dll", EntryPoint="DalladexRunWizard_Pipe", ExactSpelling=true, CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall ) ]
-		static extern int DalladexRunWizard_Pipe_Raw ( String strXmlModule, String strXmlWizardValues, String strPathContext, CallbackToolProgress pCallbackToolProgress, CallbackMessage pCallbackMessage, long bitbucket2 );
+		static extern int DalladexRunWizard_Pipe_Raw ( String strXmlModule, String strXmlWizardValues, String strPathContext, CallbackToolProgress pCallbackToolProgress, CallbackMessage pCallbackMessage, long userData );
 
 		[DllImport("DalladexEngine.Dll", EntryPoint="DalladexGetVersion", ExactSpelling=true, CharSet=CharSet.Unicode, CallingConvention=CallingConvention.StdCall ) ]
 		static extern IntPtr DalladexGetVersion_Raw ();
