@@ -136,12 +136,9 @@ namespace Dalladex
 					throw new RalsaTroException("Dalladex x32 is not installed:  Can't find InstallDir");
 			}
 
-			{
-				// The singleton is only assigned after the constructor succeeds, so a failed load
-				// is retried on the next call.
-				LoadDalladexEngine test = new LoadDalladexEngine(strInstallDir);
-				m_Singleton = test;
-			}
+			// The singleton is only assigned after the constructor succeeds, so a failed load
+			// is retried on the next call.
+			m_Singleton = new LoadDalladexEngine(strInstallDir);
 		}
 	}
 
